@@ -22,7 +22,7 @@ public sealed partial class DisplaySettings(TrackerService svc) : ObservableObje
     /// Writing false does nothing, so only the checked option can change the mode.
     /// </summary>
     public bool IsNpc { get => SaleMode == SaleMode.Npc; set { if (value) SaleMode = SaleMode.Npc; } }
-    public bool IsVend { get => SaleMode == SaleMode.VendingOut; set { if (value) SaleMode = SaleMode.VendingOut; } }
+    public bool IsVend { get => SaleMode == SaleMode.Vend; set { if (value) SaleMode = SaleMode.Vend; } }
 
     public string SaleLabel => SummaryText.SaleLabel(SaleMode);
 }

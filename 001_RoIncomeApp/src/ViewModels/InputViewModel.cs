@@ -20,7 +20,7 @@ namespace RoIncome.App.ViewModels;
 
 /// <summary>
 /// 入力画面。キャラ×狩場×日の記録を読み込み、変更は自動で保存する。
-/// 野外は回ごとに記録し、カジノは1件を上書きする。
+/// 野外は回ごとに記録し、MDは1件を上書きする。
 /// </summary>
 public sealed partial class InputViewModel : ObservableObject
 {
@@ -206,7 +206,7 @@ public sealed partial class InputViewModel : ObservableObject
 
     // ---- 状態表示 ----
 
-    /// <summary>選んだ日の狩場ごとの記録状況（野外は回数、カジノは合計）。</summary>
+    /// <summary>選んだ日の狩場ごとの記録状況（野外は回数、MDは合計）。</summary>
     private void UpdatePlaceStatuses()
     {
         // Without a character, the empty list leaves every place unmarked with a blank status.
@@ -219,11 +219,11 @@ public sealed partial class InputViewModel : ObservableObject
             var recs = records.Where(r => r.PlaceId == row.Id).ToList();
             row.IsDone = recs.Count > 0;
             var total = recs.Sum(r => r.TotalFor(Sale));
-            // An outdoor place with two runs totalling 12,000 shows "2回 12,000 z". A casino keeps
+            // An outdoor place with two runs totalling 12,000 shows "2回 12,000 z". An MD place keeps
             // one record, so only its sum is shown.
             row.Status = recs.Count == 0
                 ? ""
-                : row.Kind == PlaceKind.Casino
+                : row.Kind == PlaceKind.Memorial
                     ? $"{total:N0} z"
                     : $"{recs.Count}回 {total:N0} z";
         }
@@ -318,9 +318,9 @@ public sealed partial class InputViewModel : ObservableObject
         }
 
         RunRecord? existing;
-        // A casino keeps one record per character, place and day, so the first stored one is
+        // An MD place keeps one record per character, place and day, so the first stored one is
         // reopened and overwritten.
-        if (place.Kind == PlaceKind.Casino)
+        if (place.Kind == PlaceKind.Memorial)
         {
             ClearSessions();
             existing = _svc.SessionsOf(Date, SelectedCharacter.Id, place.Id).FirstOrDefault();
@@ -371,7 +371,7 @@ public sealed partial class InputViewModel : ObservableObject
         IsExistingRecord = existing is not null;
         StatusMessage = existing is null
             ? ""
-            : place.Kind == PlaceKind.Casino
+            : place.Kind == PlaceKind.Memorial
                 ? "記録済みです（変更は自動で保存されます）"
                 : $"{existing.Sequence}回目を編集中（変更は自動で保存されます）";
         RecalcTotal();
@@ -521,7 +521,7 @@ public sealed partial class InputViewModel : ObservableObject
         CancelAutoSave();
         // The timer stops first so the saved duration is final.
         Timer.Stop();
-        // Uses the loaded record's Id: the open run or casino record, or null to create a new one.
+        // Uses the loaded record's Id: the open run or MD record, or null to create a new one.
         var record = _svc.SaveRecord(_context?.RecordId, Date, SelectedCharacter.Id, SelectedPlace.Id,
             Lines.Select(l => new LineInput(l.ItemId, l.Quantity, l.NpcPrice, l.VendPrice, l.IsSold)),
             Timer.ElapsedSeconds);
@@ -542,8 +542,8 @@ public sealed partial class InputViewModel : ObservableObject
     private void Delete()
     {
         if (SelectedCharacter is null || SelectedPlace is null) return;
-        // Outdoor places delete the selected run, and nothing happens on the new-run entry. A
-        // casino deletes its single record for the day.
+        // Outdoor places delete the selected run, and nothing happens on the new-run entry. An
+        // MD place deletes its single record for the day.
         var id = IsFieldSelected
             ? SelectedSession?.RecordId
             : _svc.SessionsOf(Date, SelectedCharacter.Id, SelectedPlace.Id).FirstOrDefault()?.Id;

@@ -66,7 +66,7 @@ public sealed partial class MasterViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<PlaceKindOption> PlaceKindOptions { get; } = new[]
     {
-        new PlaceKindOption(PlaceKind.MultiDrop, "MD（1日1回）"),
+        new PlaceKindOption(PlaceKind.Memorial, "MD（1日1回）"),
         new PlaceKindOption(PlaceKind.Field, "平地（1日に何回でも）"),
     };
     /// <summary>選択中の狩場に出現するアイテムのチェック一覧（カテゴリで絞り込み可）。</summary>

@@ -107,12 +107,12 @@ public sealed partial class ItemCheck(Guid itemId, string name, string categoryN
 public sealed record NamedEntry(Guid Id, string Name);
 
 /// <summary>
-/// Display tags MobDrop places with MD and every other kind with 狩場.
+/// Display tags Memorial places with MD and every other kind with 狩場.
 /// </summary>
 public sealed record PlaceEntry(Guid Id, string Name, PlaceKind Kind)
 {
     /// <summary>種別付きの表示名。</summary>
-    public string Display => $"[{(Kind == PlaceKind.MobDrop ? "MD" : "狩場")}] {Name}";
+    public string Display => $"[{(Kind == PlaceKind.Memorial ? "MD" : "狩場")}] {Name}";
 }
 
 public sealed record PlaceKindOption(PlaceKind Kind, string Label);

@@ -28,9 +28,9 @@ public sealed partial class PlaceRow : ObservableObject
     public string Name { get; }
     public PlaceKind Kind { get; }
     /// <summary>
-    /// Any kind other than Monster is shown with the hunting-ground label.
+    /// Any kind other than Memorial is shown with the hunting-ground label.
     /// </summary>
-    public string KindLabel => Kind == PlaceKind.Monster ? "MD" : "狩場";
+    public string KindLabel => Kind == PlaceKind.Memorial ? "MD" : "狩場";
 
     [ObservableProperty] private bool _isDone;
     [ObservableProperty] private string _status = "";

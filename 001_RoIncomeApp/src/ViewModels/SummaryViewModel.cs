@@ -31,12 +31,12 @@ public sealed partial class SummaryViewModel : ObservableObject
     /// <summary>積み上げグラフの内訳モードの選択肢。</summary>
     public IReadOnlyList<StackOption> StackOptions { get; } =
     [
-        new(StackMode.ByAccount,   "アカウント別"),
-        new(StackMode.ByCharacter, "キャラ別"),
+        new(StackMode.Account,   "アカウント別"),
+        new(StackMode.Character, "キャラ別"),
         new(StackMode.Total,       "合計のみ"),
     ];
 
-    [ObservableProperty] private StackMode _stackMode = StackMode.ByAccount;
+    [ObservableProperty] private StackMode _stackMode = StackMode.Account;
 
     /// <summary>グラフの凡例（色見本＋名前）。アカウント／キャラ別のときだけ出る。</summary>
     public ObservableCollection<LegendItem> Legend { get; } = new();
