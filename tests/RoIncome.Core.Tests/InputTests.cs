@@ -55,6 +55,20 @@ public sealed class InputTests
     }
 
     [Fact]
+    public void SaveRecordSavesAgainARecordThatHoldsAnItemTwice()
+    {
+        var place = _svc.AddPlace("平地", PlaceKind.Field).Id;
+        var record = _svc.SaveRecord(null, Day, _character, place,
+            [new(_card.Id, 1, 20, 5000), new(_card.Id, 2, 20, 5000)], null);
+
+        _svc.RemoveItem(_card.Id);
+        _svc.SaveRecord(record.Id, Day, _character, place,
+            record.Lines.Select(l => new LineInput(l.ItemId, l.Quantity, l.NpcPrice, l.VendPrice)), null);
+
+        Assert.Equal([("カード", 1), ("カード", 2)], record.Lines.Select(l => (l.ItemName, l.Quantity)));
+    }
+
+    [Fact]
     public void DayTotalOfACharacterCountsOnlySoldLinesAtTheChosenPrice()
     {
         var md = _svc.AddPlace("MD", PlaceKind.Memorial).Id;

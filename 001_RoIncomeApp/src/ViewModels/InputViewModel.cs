@@ -127,7 +127,7 @@ public sealed partial class InputViewModel : ObservableObject
         var sessionId = SelectedSession?.RecordId;
         var date = SelectedDate;
         // Snapshot of the on-screen values keyed by item, taken before the reload rebuilds Lines.
-        var preserveLines = Lines.ToDictionary(l => l.ItemId, l => (l.Quantity, l.NpcPrice, l.VendPrice, l.IsSold));
+        var preserveLines = Lines.DistinctBy(l => l.ItemId).ToDictionary(l => l.ItemId, l => (l.Quantity, l.NpcPrice, l.VendPrice, l.IsSold));
 
         _suppress = true;
         try
@@ -333,7 +333,7 @@ public sealed partial class InputViewModel : ObservableObject
             existing = SelectedSession?.RecordId is { } id ? _svc.FindRecord(id) : null;
         }
 
-        var lines = existing?.Lines.ToDictionary(l => l.ItemId) ?? new Dictionary<Guid, RecordLine>();
+        var lines = existing?.Lines.DistinctBy(l => l.ItemId).ToDictionary(l => l.ItemId) ?? new Dictionary<Guid, RecordLine>();
         var items = _svc.Data.Items.ToDictionary(i => i.Id);
 
         // 表示リストは狩場の出現アイテムだけ。記録済みで今は外れているものも末尾に出す

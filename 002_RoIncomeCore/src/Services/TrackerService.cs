@@ -417,7 +417,7 @@ public sealed class TrackerService
         record.DurationSeconds = durationSeconds is > 0 ? durationSeconds : null;
 
         // 売れた品と売れない品の呼び名を、品の抹消で失なわないよう、保存時点で写し取っておく。
-        var oldNames = record.Lines.ToDictionary(l => l.ItemId, l => l.ItemName);
+        var oldNames = record.Lines.DistinctBy(l => l.ItemId).ToDictionary(l => l.ItemId, l => l.ItemName);
         // Lines with zero or negative quantity are dropped. Each name comes from the live item,
         // then from this record's earlier name, then a placeholder. Prices come from the input,
         // not from the item.
