@@ -205,7 +205,7 @@ public sealed class BarChart : FrameworkElement
             var lbl = Text(days[i].Date.ToString("M/d", CultureInfo.InvariantCulture), 11, ChartPalette.TextSecondary);
             double cx = plot.Left + slot * (i + 0.5);
             dc.DrawText(lbl, new Point(
-                Math.Clamp(cx - lbl.Width / 2, plot.Left, plot.Right - lbl.Width),
+                Math.Clamp(cx - lbl.Width / 2, plot.Left, Math.Max(plot.Left, plot.Right - lbl.Width)),
                 plot.Bottom + 5));
         }
 
