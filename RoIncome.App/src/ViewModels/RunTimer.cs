@@ -184,8 +184,8 @@ public sealed partial class RunTimer : ObservableObject
     }
 }
 
-/// <summary>注目リストの表示モード。 <c>Core.Services.StackMode</c> と対応する。</summary>
+/// <summary>日別グラフの積み方の選択肢。 <c>Core.Services.StackMode</c> と対応する。</summary>
 public sealed record StackOption(Core.Services.StackMode Mode, string Label);
 
-/// <summary>図形率の凡例の 1 項目（名前と色）。</summary>
+/// <summary>グラフの凡例の 1 項目（名前と色）。</summary>
 public sealed record LegendItem(string Name, Brush Color);

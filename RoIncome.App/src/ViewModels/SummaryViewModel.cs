@@ -75,7 +75,7 @@ public sealed partial class SummaryViewModel : ObservableObject
 
     private void OnSettingsChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        // 「率の換算」の切替で表示＝売却額／換金額が切り替わるので、保存済みの集計を引き直す
+        // 売り方（NPC売り／露店売り）の切替で金額が変わるので、集計を引き直す
         if (e.PropertyName == nameof(DisplaySettings.SaleMode)) Refresh();
     }
 

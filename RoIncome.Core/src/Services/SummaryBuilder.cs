@@ -14,7 +14,7 @@ using RoIncome.Core.Models;
 namespace RoIncome.Core.Services;
 
 /// <summary>
-/// 1日分の集計( [DailySummary] )。
+/// 1日分の集計。
 /// </summary>
 public sealed record DailySummary(
     DateOnly Date,
@@ -31,7 +31,7 @@ public sealed record DailySummary(
     public string DurationText => TimeMath.Format(Seconds);
 }
 
-/// <summary>期間分の集計( [PeriodSummary] )。</summary>
+/// <summary>期間分の集計。</summary>
 public sealed record PeriodSummary(
     DateOnly From,
     DateOnly To,
@@ -46,7 +46,7 @@ public sealed record PeriodSummary(
 }
 
 /// <summary>
-/// 集計を組み立てる( [SummaryBuilder] )。純粋関数のみで、保存形式に依存しない。
+/// 集計を組み立てる。純粋関数のみで、保存形式に依存しない。
 /// </summary>
 public static class SummaryBuilder
 {

@@ -13,7 +13,7 @@ namespace RoIncome.Core.Services;
 /// <summary>選択範囲の集計を、掲示板などに貼れる定型文にする。</summary>
 public static class SummaryText
 {
-    /// <summary>壱日の定型文。</summary>
+    /// <summary>1日の定型文。</summary>
     public static string FormatDay(DailySummary day, SaleMode sale)
     {
         var sb = new StringBuilder();
