@@ -133,7 +133,7 @@ public sealed class BarChart : FrameworkElement
         var (max, step) = NiceScale(Enumerable.Max(days, d => d.Total));
         // Converts a value to a y pixel, with 0 at the plot bottom and the axis max at the top.
         // The axis max from NiceScale is always positive, so this division is defined.
-        double Y(double gf) => plot.Bottom - gf / max * plot.Height;
+        double Y(double value) => plot.Bottom - value / max * plot.Height;
 
         double slot = SlotWidth(days.Count);
         // With a 20 px slot the bar is 13 px wide; narrow slots still get a 1 px bar, and wide
@@ -175,18 +175,16 @@ public sealed class BarChart : FrameworkElement
             var segs = days[i].Segments;
             for (int s = 0; s < segs.Count; s++)
             {
-                // Because y grows downward, yTop is the segment's lower edge on screen and yBot
-                // its upper edge.
-                double yTop = Y(cum), yBot = Y(cum + segs[s].Amount);
+                double yBottom = Y(cum), yTop = Y(cum + segs[s].Amount);
                 cum += segs[s].Amount;
                 // Raising the lower edge of every segment after the first leaves a visible gap
                 // between stacked segments.
-                if (s > 0) yTop -= SegmentGap;   // 段の間に隙間を空ける
-                double h = yTop - yBot;
+                if (s > 0) yBottom -= SegmentGap;   // 段の間に隙間を空ける
+                double h = yBottom - yTop;
                 // Skips segments that are too thin to see, including ones the gap has used up.
                 if (h <= 0.5) continue;
                 var brush = ChartPalette.ForSeries(segs[s].SeriesIndex);
-                var rect = new Rect(x, yBot, barW, h);
+                var rect = new Rect(x, yTop, barW, h);
                 if (s == segs.Count - 1) dc.DrawGeometry(brush, null, TopRounded(rect));  // 最上段だけ上辺を丸める
                 else dc.DrawRectangle(brush, null, rect);
             }

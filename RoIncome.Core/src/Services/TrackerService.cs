@@ -80,13 +80,13 @@ public sealed class TrackerService
             }
 
             // 旧メモリアル一覧は場所の一覧へ移す。
-            var shops = Data.LegacyMemorials;
+            var memorials = Data.LegacyMemorials;
             // Legacy memorials become Memorial places only when no places exist yet; if places are
             // already present, the legacy list is dropped without merging.
-            if (shops is { Count: > 0 } && Data.Places.Count == 0)
+            if (memorials is { Count: > 0 } && Data.Places.Count == 0)
             {
-                foreach (var p in shops) p.Kind = PlaceKind.Memorial;
-                Data.Places.AddRange(shops);
+                foreach (var p in memorials) p.Kind = PlaceKind.Memorial;
+                Data.Places.AddRange(memorials);
             }
             Data.LegacyMemorials = null;
 
@@ -398,13 +398,13 @@ public sealed class TrackerService
         {
             // A new session takes one more than the highest sequence for that date, character and
             // place, e.g. existing 1 and 3 give 4; with none it gets 1.
-            var open = SessionsOf(date, characterId, placeId);
+            var sessions = SessionsOf(date, characterId, placeId);
             record = new RunRecord
             {
                 Date = date,
                 CharacterId = characterId,
                 PlaceId = placeId,
-                Sequence = open.Count == 0 ? 1 : open.Max(s => s.Sequence) + 1,
+                Sequence = sessions.Count == 0 ? 1 : sessions.Max(s => s.Sequence) + 1,
             };
             Data.Records.Add(record);
         }
