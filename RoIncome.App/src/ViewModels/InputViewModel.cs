@@ -504,7 +504,7 @@ public sealed partial class InputViewModel : ObservableObject
         var secs = Timer.Elapsed.TotalSeconds;
         HourlyText = secs < 1
             ? ""
-            : $"{Total * (long)3600 / secs:N0} z/h";
+            : $"{Total * 3600 / secs:N0} z/h";
     }
 
     // ---- コマンド ----

@@ -44,7 +44,7 @@ public sealed partial class MasterViewModel : ObservableObject
     private const string UncategorizedName = "(未分類)";
 
     /// <summary>「全カテゴリ」を表すコンボボックス項目の番兵 ID（(未分類) = Guid.Empty とは別）。</summary>
-    public static readonly System.Guid AllCategoriesId = new("00000000-0000-0000-0000-000000000001");
+    public static readonly Guid AllCategoriesId = new("00000000-0000-0000-0000-000000000001");
 
     /// <summary>
     /// One row per stored item, in stored order; ItemsView filters it for display.
@@ -87,13 +87,13 @@ public sealed partial class MasterViewModel : ObservableObject
     /// <summary>
     /// Guid.Empty means uncategorized and is stored as a null category.
     /// </summary>
-    [ObservableProperty] private System.Guid _newItemCategoryId = System.Guid.Empty;
+    [ObservableProperty] private Guid _newItemCategoryId = Guid.Empty;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RemoveItemCommand))] private ItemRow? _selectedItem;
     /// <summary>
     /// Starts on the sentinel, so every item is shown at first.
     /// </summary>
-    [ObservableProperty] private System.Guid _categoryFilterId = AllCategoriesId;
-    partial void OnCategoryFilterIdChanged(System.Guid value)
+    [ObservableProperty] private Guid _categoryFilterId = AllCategoriesId;
+    partial void OnCategoryFilterIdChanged(Guid value)
     {
         // The filter predicate reads this property, so the view must be told to re-evaluate.
         ItemsView.Refresh();
@@ -182,7 +182,7 @@ public sealed partial class MasterViewModel : ObservableObject
         ItemChecksView = CollectionViewSource.GetDefaultView(ItemChecks);
         // Blank text shows all; otherwise a case-insensitive substring match on the trimmed text.
         ItemChecksView.Filter = o => o is ItemCheck c
-            && (string.IsNullOrWhiteSpace(ItemFilter) || c.Name.Contains(ItemFilter.Trim(), System.StringComparison.OrdinalIgnoreCase));
+            && (string.IsNullOrWhiteSpace(ItemFilter) || c.Name.Contains(ItemFilter.Trim(), StringComparison.OrdinalIgnoreCase));
         Refresh();
     }
 
@@ -223,9 +223,9 @@ public sealed partial class MasterViewModel : ObservableObject
         if (name.Length == 0) { StatusMessage = "アイテム名を入力してください"; return; }
         // Exact, case-sensitive match against the trimmed name.
         if (_svc.Data.Items.Any(i => i.Name == name)) { StatusMessage = $"「{name}」は登録済みです"; return; }
-        System.Guid? catId = NewItemCategoryId == System.Guid.Empty ? null : NewItemCategoryId;
+        Guid? catId = NewItemCategoryId == Guid.Empty ? null : NewItemCategoryId;
         // For example, an NPC price of -50 is stored as 0.
-        var item = _svc.AddItem(name, System.Math.Max(0, NewItemNpcPrice), System.Math.Max(0, NewItemVendPrice),
+        var item = _svc.AddItem(name, Math.Max(0, NewItemNpcPrice), Math.Max(0, NewItemVendPrice),
             catId);
         var row = new ItemRow(item, _svc);
         // The row is appended instead of reloading the list, so the rest of the list is left as it
@@ -266,7 +266,7 @@ public sealed partial class MasterViewModel : ObservableObject
     /// Builds three lists that share the same entry objects. With categories A and B, the filter
     /// options are (すべて), A, B, (未分類) and the item options are A, B, (未分類).
     /// </summary>
-    private void ReloadCategories(System.Guid? selectId)
+    private void ReloadCategories(Guid? selectId)
     {
         Categories.Clear();
         CategoryOptions.Clear();
@@ -279,14 +279,14 @@ public sealed partial class MasterViewModel : ObservableObject
             CategoryOptions.Add(e);
             CategoryFilterOptions.Add(e);
         }
-        var none = new NamedEntry(System.Guid.Empty, UncategorizedName);
+        var none = new NamedEntry(Guid.Empty, UncategorizedName);
         CategoryOptions.Add(none);
         CategoryFilterOptions.Add(none);
         // A null or missing Id leaves no category selected.
         SelectedCategory = Categories.FirstOrDefault(x => x.Id == selectId);
         // Falls back when the filtered or preset category has just been removed.
         if (!CategoryFilterOptions.Any(o => o.Id == CategoryFilterId)) CategoryFilterId = AllCategoriesId;
-        if (!CategoryOptions.Any(o => o.Id == NewItemCategoryId)) NewItemCategoryId = System.Guid.Empty;
+        if (!CategoryOptions.Any(o => o.Id == NewItemCategoryId)) NewItemCategoryId = Guid.Empty;
         // Raised even when the value is unchanged, so the bound combo boxes re-read their Id
         // against the rebuilt option lists.
         OnPropertyChanged(nameof(CategoryFilterId));
@@ -373,7 +373,7 @@ public sealed partial class MasterViewModel : ObservableObject
 
     private bool HasSelectedPlace => SelectedPlace != null;
 
-    private void ReloadPlaces(System.Guid? selectId)
+    private void ReloadPlaces(Guid? selectId)
     {
         Places.Clear();
         // OrderBy is stable, so places of the same kind keep their stored order.
@@ -466,7 +466,7 @@ public sealed partial class MasterViewModel : ObservableObject
     private bool HasSelectedAccount => SelectedAccount != null;
     private bool HasSelectedCharacter => SelectedCharacter != null;
 
-    private void ReloadAccounts(System.Guid? accountId, System.Guid? characterId)
+    private void ReloadAccounts(Guid? accountId, Guid? characterId)
     {
         Accounts.Clear();
         foreach (var a in _svc.Data.Accounts) Accounts.Add(new NamedEntry(a.Id, a.Name));
@@ -475,7 +475,7 @@ public sealed partial class MasterViewModel : ObservableObject
         ReloadCharacters(characterId);
     }
 
-    private void ReloadCharacters(System.Guid? characterId)
+    private void ReloadCharacters(Guid? characterId)
     {
         Characters.Clear();
         // Characters are read from the stored account found by Id, not from the list entry.
